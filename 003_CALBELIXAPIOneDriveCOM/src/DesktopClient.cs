@@ -94,7 +94,7 @@ namespace CALBELIX.API.OneDrive.COM
         {
             try
             {
-                name = api.GetUserProperties("me").displayName;                  // 'me' refers to the signed in user.
+                name = api.GetUserProperties("me").name;                  // 'me' refers to the signed in user.
                 return NO_ERROR;
             }
             catch (Exception exception)
@@ -110,7 +110,7 @@ namespace CALBELIX.API.OneDrive.COM
             {
                 // Returns the total quota, not the free space; GetUnusedStorageSpace returns what
                 // remains.
-                quota = api.GetQuota(user_id).quota.total;
+                quota = api.GetQuota(user_id).quota;
                 return NO_ERROR;
             }
             catch (Exception exception)
@@ -124,7 +124,7 @@ namespace CALBELIX.API.OneDrive.COM
         {
             try
             {
-                available = api.GetQuota(user_id).quota.remaining;
+                available = api.GetQuota(user_id).available;
                 return NO_ERROR;
             }
             catch (Exception exception)
@@ -197,8 +197,8 @@ namespace CALBELIX.API.OneDrive.COM
                 // Only identifiers are returned; names, sizes and dates need one call per item
                 // through the Get*Name and Get*DateModified methods.
                 var listing = api.GetListing(folder_id);
-                folders = GetIdentifiers(listing.folders.value);
-                files = GetIdentifiers(listing.files.value);
+                folders = GetIdentifiers(listing.folders.data);
+                files = GetIdentifiers(listing.files.data);
                 return NO_ERROR;
             }
             catch (Exception exception)
@@ -289,7 +289,7 @@ namespace CALBELIX.API.OneDrive.COM
             {
                 // The date text is parsed with the current culture; if the text cannot be parsed,
                 // the FormatException becomes the returned error code.
-                modified = DateTime.Parse(api.GetFileProperties(file_id).lastModifiedDateTime);
+                modified = DateTime.Parse(api.GetFileProperties(file_id).updated_time);
                 return NO_ERROR;
             }
             catch (Exception exception)
@@ -319,7 +319,7 @@ namespace CALBELIX.API.OneDrive.COM
         {
             try
             {
-                modified = DateTime.Parse(api.GetFolderProperties(folder_id).lastModifiedDateTime);
+                modified = DateTime.Parse(api.GetFolderProperties(folder_id).updated_time);
                 return NO_ERROR;
             }
             catch (Exception exception)
