@@ -82,7 +82,7 @@ namespace CALBELIX.API.Amazon.S3.COM
 				//Storage key is the Amazon-specific file path (directory + file): 
 				//bucket://[bucket]/[objectKey]
 				//E.x.: ObjectKey == "photos/puppy.jpg"
-				ObjectKey key = new ObjectKey(strTargetDir);
+				ObjectKey key = new ObjectKey(strTargetDir.TrimEnd('/') + '/');
 				// Folders are listed before files. Keys are full bucket keys, not names relative
 				// to the directory.
 				Listing listing = api.QueryListing(bucket_name, key);
@@ -161,9 +161,7 @@ namespace CALBELIX.API.Amazon.S3.COM
 		{
 			try
 			{
-				// Pass the folder with a trailing slash. Otherwise the listing prefix also matches
-				// sibling names and the marker key misses.
-				ObjectKey key = new ObjectKey(strFolder);
+				ObjectKey key = new ObjectKey(strFolder.TrimEnd('/') + '/');
 				Listing listing = api.QueryListing(bucket_name, key);
 
 				foreach(S3Object file in listing.files)
