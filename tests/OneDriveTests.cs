@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -168,6 +169,34 @@ public class OneDriveTests : IDisposable
 	public void RemoveFolderWithAMalformedIdGivesAnErrorCode()
 	{
 		Assert.Equal(unchecked((int)0x80070057), client.RemoveFolder("malformed"));
+	}
+
+	// Under 8 MiB one PUT, under 64 MiB a multipart POST, else BITS fragments (into the root or a folder).
+	[Theory]
+	[InlineData(1000, true)]
+	[InlineData(8 << 20, false)]
+	[InlineData(64 << 20, false)]
+	[InlineData((64 << 20) + 1000, true)]
+	public void UploadThenDownloadWithTheFilesProperties(int size, bool into_folder)
+	{
+		byte[] content = new byte[size];
+		new Random(size).NextBytes(content);
+		string parent = into_folder ? CreateFolder(LiveService.RootID, "Parent") : LiveService.RootID;
+		string id = Upload(parent, content);
+		string downloaded = Path.Combine(folder, "downloaded.bin"), name;
+		long file_size;
+		DateTime modified;
+
+		Assert.Equal(0, client.DownloadFile(id, downloaded));
+		Assert.Equal(0, client.GetFileName(id, out name));
+		Assert.Equal(0, client.GetFileSize(id, out file_size));
+		Assert.Equal(0, client.GetFileDateModified(id, out modified));
+
+		Assert.True(content.SequenceEqual(File.ReadAllBytes(downloaded)));
+		Assert.Equal("data.bin", name);
+		Assert.Equal(size, file_size);
+		Assert.InRange(modified, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+		Assert.Contains(id, Listing(parent, false));
 	}
 
 	// Mono's WebBrowser loads no page here, so the dialog's browser is told that the redirect page has loaded.
