@@ -19,7 +19,7 @@ namespace CALBELIX.Stubs
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
 
-	public sealed class LiveService : IDisposable
+	public sealed class LiveService
 	{
 		public const string Bearer = "A1B2C3D4E5F60718";
 		public static readonly string UserID = "0" + Bearer.ToLowerInvariant();
@@ -66,11 +66,6 @@ namespace CALBELIX.Stubs
 		public void WriteTokenFile(string client_id, string path)
 		{
 			lock (sync) File.WriteAllText(path, IssueTokens(client_id, null), Encoding.ASCII);
-		}
-
-		public void Dispose()
-		{
-			listener.Close();
 		}
 
 		private void Serve()
