@@ -5,7 +5,6 @@
 extern alias v3;
 
 using System;
-using System.Collections.Generic;
 using Amazon.S3.Model;
 using V3 = v3::Amazon.S3;
 
