@@ -293,14 +293,19 @@ namespace CALBELIX.Stubs
 			{
 				item.id, item.name, item.parent_id, item.type,
 				size = item.content == null ? 0 : item.content.Length,
-				source = item.content == null ? null : "https://apis.live.net/v5.0/" + item.id + "/content",
+				source = item.content == null ? null : Source(item),
 				created_time = item.created.ToString(format), updated_time = item.updated.ToString(format)
 			});
 		}
 
 		private static string Uploaded(Item file)
 		{
-			return JsonConvert.SerializeObject(new { file.id, file.name, source = "https://apis.live.net/v5.0/" + file.id + "/content" });
+			return JsonConvert.SerializeObject(new { file.id, file.name, source = Source(file) });
+		}
+
+		private static string Source(Item file)
+		{
+			return "https://apis.live.net/v5.0/" + file.id + "/content";
 		}
 
 		private static byte[] ReadMultipartFile(HttpListenerRequest request, out string name)
