@@ -89,20 +89,32 @@ public class OneDriveTests : IDisposable
 		Assert.Equal("Test User", name);
 	}
 
-	[Fact]
-	public void IsSignedInWithAStaleAccessTokenRefreshesRetriesAndSavesTheNewToken()
+	DesktopClient WithStaleAccessToken(string refresh_token = null)
 	{
 		JObject token = JObject.Parse(File.ReadAllText(token_file));
 		token["access_token"] = "stale";
+		if (refresh_token != null) token["refresh_token"] = refresh_token;
 		File.WriteAllText(token_file, token.ToString());
 		DesktopClient stale = new DesktopClient();
 		Assert.Equal(0, stale.Create(ClientID, "secret", token_file));
+		return stale;
+	}
 
-		Assert.True(IsSignedIn(stale));
+	[Fact]
+	public void IsSignedInWithAStaleAccessTokenRefreshesRetriesAndSavesTheNewToken()
+	{
+		Assert.True(IsSignedIn(WithStaleAccessToken()));
 
 		string saved = (string)JObject.Parse(File.ReadAllText(token_file))["access_token"];
 		Assert.NotEqual("stale", saved);
 		Assert.Equal(LiveService.UserID, REST.GetUserProperties("me", saved).id);
+	}
+
+	// The token endpoint rejects a revoked refresh token with 400 (invalid_grant): the session has lapsed.
+	[Fact]
+	public void IsSignedInWithAStaleAccessTokenAndARevokedRefreshTokenIsFalse()
+	{
+		Assert.False(IsSignedIn(WithStaleAccessToken("revoked")));
 	}
 
 	[Fact]

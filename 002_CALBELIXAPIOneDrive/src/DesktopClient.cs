@@ -196,8 +196,10 @@ namespace CALBELIX.API.OneDrive
 				}
 				catch( WebException failure )
 				{
-					// This only happens when the retry after a refresh is also rejected.
-					if( IsUnauthorized(failure) ) return false;
+					// A retry after a refresh that is also rejected, or a refresh token that the
+					// server rejects (400, invalid_grant), means the session has lapsed.
+					HttpWebResponse response = failure.Response as HttpWebResponse;
+					if( IsUnauthorized(failure) || (response != null && HttpStatusCode.BadRequest == response.StatusCode) ) return false;
 					else
 						throw;
 				}
