@@ -63,9 +63,9 @@ public class OneDriveTests : IDisposable
 		return folders ? folder_ids : file_ids;
 	}
 
-	string Upload(string folder_id, byte[] content)
+	string Upload(string folder_id, byte[] content, string name = "data.bin")
 	{
-		string path = Path.Combine(folder, "data.bin"), id;
+		string path = Path.Combine(folder, name), id;
 		File.WriteAllBytes(path, content);
 		Assert.Equal(0, client.UploadFile(path, folder_id, out id));
 		return id;
@@ -130,7 +130,7 @@ public class OneDriveTests : IDisposable
 	{
 		long total, unused_before, unused_after;
 		Assert.Equal(0, client.GetUnusedStorageSpace(LiveService.UserID, out unused_before));
-		Upload(LiveService.RootID, new byte[1000]);
+		Upload(LiveService.RootID, new byte[1000], "quota.bin");
 
 		Assert.Equal(0, client.GetAvailableStorageSpace(LiveService.UserID, out total));
 		Assert.Equal(0, client.GetUnusedStorageSpace(LiveService.UserID, out unused_after));
@@ -183,18 +183,22 @@ public class OneDriveTests : IDisposable
 		Assert.Equal(unchecked((int)0x80070057), client.RemoveFolder("malformed"));
 	}
 
-	// Under 8 MiB one PUT, under 64 MiB a multipart POST, else BITS fragments (into the root or a folder).
+	// Under 8 MiB one PUT, under 64 MiB a multipart POST, else BITS fragments (into the root or a folder); a name
+	// in the address keeps its "#" and "%".
 	[Theory]
-	[InlineData(1000, true)]
-	[InlineData(8 << 20, false)]
-	[InlineData(64 << 20, false)]
-	[InlineData((64 << 20) + 1000, true)]
-	public void UploadThenDownloadWithTheFilesProperties(int size, bool into_folder)
+	[InlineData(1000, true, "data.bin")]
+	[InlineData(8 << 20, false, "data.bin")]
+	[InlineData(64 << 20, false, "data.bin")]
+	[InlineData((64 << 20) + 1000, true, "data.bin")]
+	[InlineData(1000, false, "notes #1 (100%).bin")]
+	[InlineData((64 << 20) + 1000, false, "notes #1 (100%).bin")]
+	[InlineData((64 << 20) + 1000, true, "notes #1 (100%).bin")]
+	public void UploadThenDownloadWithTheFilesProperties(int size, bool into_folder, string file_name)
 	{
 		byte[] content = new byte[size];
 		new Random(size).NextBytes(content);
 		string parent = into_folder ? CreateFolder(LiveService.RootID, "Parent") : LiveService.RootID;
-		string id = Upload(parent, content);
+		string id = Upload(parent, content, file_name);
 		string downloaded = Path.Combine(folder, "downloaded.bin"), name;
 		long file_size;
 		DateTime modified;
@@ -205,7 +209,7 @@ public class OneDriveTests : IDisposable
 		Assert.Equal(0, client.GetFileDateModified(id, out modified));
 
 		Assert.True(content.SequenceEqual(File.ReadAllBytes(downloaded)));
-		Assert.Equal("data.bin", name);
+		Assert.Equal(file_name, name);
 		Assert.Equal(size, file_size);
 		Assert.InRange(modified, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
 		Assert.Contains(id, Listing(parent, false));

@@ -308,7 +308,7 @@ namespace CALBELIX.API.OneDrive
 			if( folder.IsRoot() )
 			{
 				string name     = Path.GetFileName( path );
-				string file_URL = String.Format( "/{0}", name );
+				string file_URL = String.Format( "/{0}", Uri.EscapeDataString(name) );
 				string user_id  = folder.GetUserID();
 				file_id = TernaryAPICall( BITS.UploadFile, path, user_id, file_URL );
 			}

@@ -67,7 +67,7 @@ namespace CALBELIX.API.OneDrive
 		private static Uri GetUploadTarget(string user_id, string onedrive_path)
 		{
 			// user_id fills both placeholders; onedrive_path must start with "/" to join after
-			// LiveFolders.
+			// LiveFolders, and its name must be escaped already.
 			return new Uri(string.Format(
 					@"https://cid-{0}.users.storage.live.com/users/0x{0}/LiveFolders{1}",
 					user_id, onedrive_path));
@@ -81,7 +81,7 @@ namespace CALBELIX.API.OneDrive
 			
 			return new Uri(string.Format(
 					@"https://cid-{0}.users.storage.live.com/items/{1}/{2}",
-					user_id, resource_id, filename));
+					user_id, resource_id, Uri.EscapeDataString(filename)));
 		}
 
 		private static string UploadFile(string path, Uri target, string access_token)

@@ -436,7 +436,7 @@ namespace CALBELIX.API.OneDrive
 		private static UploadedFileProperties PutFile(string path, string folder_id, string access_token)
 		{
 			string filename = Path.GetFileName(path);
-			string object_path = String.Format("{0}/files/{1}", folder_id, filename);
+			string object_path = String.Format("{0}/files/{1}", folder_id, Uri.EscapeDataString(filename));
 			Uri request_uri = GetRequestURI(object_path, access_token);
 
 			using (WebClient client = SetupRequest())

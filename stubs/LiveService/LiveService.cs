@@ -89,7 +89,8 @@ namespace CALBELIX.Stubs
 
 		private void Handle(HttpListenerRequest request, HttpListenerResponse response)
 		{
-			string path = request.Url.AbsolutePath;
+			// The path as sent: Mono's Url unescapes it, so "%23" in a name would end the path there.
+			string path = request.RawUrl.Split('?')[0];
 			NameValueCollection query = request.QueryString;
 
 			if (path == "/oauth20_authorize.srf")
