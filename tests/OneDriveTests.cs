@@ -151,7 +151,7 @@ public class OneDriveTests : IDisposable
 	public void CreateFolderIsListedWithItsNameAndDate()
 	{
 		string parent = CreateFolder(LiveService.RootID, "Parent");
-		string id = CreateFolder(parent, "Documents");
+		string id = CreateFolder(parent, "Documents \"2026\" \\ A");
 		string name;
 		DateTime modified;
 
@@ -159,7 +159,7 @@ public class OneDriveTests : IDisposable
 		Assert.Equal(0, client.GetFolderName(id, out name));
 		Assert.Equal(0, client.GetFolderDateModified(id, out modified));
 
-		Assert.Equal("Documents", name);
+		Assert.Equal("Documents \"2026\" \\ A", name);
 		Assert.InRange(modified, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
 	}
 

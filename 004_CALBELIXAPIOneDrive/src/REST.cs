@@ -4,6 +4,7 @@ namespace CALBELIX.API.OneDrive
 	using System.Net;
 	using System.IO;
 	using System.Text;
+	using System.Web;
 	using System.Collections.Generic;
 	using CALBELIX.API.OneDrive;
 	
@@ -79,9 +80,8 @@ namespace CALBELIX.API.OneDrive
 				Uri post_request = new Uri(string.Format(uri, parent_id));
 				
 				string format = GetCreateFolderRequestBodyFormat();
-				// name and description are inserted into the JSON unescaped, so a quote or
-				// backslash in either changes the body.
-				string data = string.Format(format, name, description);
+				// name and description are escaped as JSON string contents; a null gives "".
+				string data = string.Format(format, HttpUtility.JavaScriptStringEncode(name), HttpUtility.JavaScriptStringEncode(description));
 				
 				string method = GetCreateFolderRequestMethod();
 				string response = client.UploadString(post_request, method, data);
