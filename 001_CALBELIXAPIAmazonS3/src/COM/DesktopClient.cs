@@ -115,8 +115,8 @@ namespace CALBELIX.API.Amazon.S3.COM
 
 		/// <summary>
 		/// Creates a marker for each path level, from top to bottom. For example, "a/b" creates
-		/// "a/" and then "a/b/", skipping any that already exist. An empty input creates the marker
-		/// "/".
+		/// "a/" and then "a/b/", skipping any that already exist. An empty input creates nothing,
+		/// since its marker "/" is the root's empty key.
 		/// </summary>
 		public int CreateFolder(string strFolder)
 		{
