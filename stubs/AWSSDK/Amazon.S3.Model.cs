@@ -1,5 +1,5 @@
 // Stand-in for the AWS SDK for .NET v1 (see Amazon.S3.cs): the requests, responses and progress arguments that
-// 001 uses, each wrapping the served AWSSDK.S3 type that does the work.
+// CALBELIX.API.Amazon.S3 uses, each wrapping the served AWSSDK.S3 type that does the work.
 extern alias v3;
 
 using System;

@@ -1,7 +1,7 @@
-// Stand-in for the AWS SDK for .NET v1: the Amazon.S3 API that 001 is written against, whose package is not
-// served. It holds only the types and members that 001 calls, and hands each call on to the served AWSSDK.S3
-// (referenced under the alias v3). Setting: AWS_ENDPOINT_URL_S3 (e.g. http://127.0.0.1:4568) is the service
-// URL, addressed path-style; without it the client goes to the service's default region, as v1 did.
+// Stand-in for the AWS SDK for .NET v1: the Amazon.S3 API that CALBELIX.API.Amazon.S3 is written against, whose
+// package is not served. It holds only the types and members that it calls, and hands each call on to the served
+// AWSSDK.S3 (referenced under the alias v3). Setting: AWS_ENDPOINT_URL_S3 (e.g. http://127.0.0.1:4568) is the
+// service URL, addressed path-style; without it the client goes to the service's default region, as v1 did.
 extern alias v3;
 
 using System;

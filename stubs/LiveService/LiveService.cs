@@ -1,9 +1,9 @@
-// Stand-in for the Live service (REST v5.0 at apis.live.net, BITS uploads at cid-*.users.storage.live.com,
-// OAuth at login.live.com), which is gone and can't be had: a small working replacement on this machine, written
-// from what 004's REST and BITS send and read. It keeps one user's folders and files in memory: ids are
-// "folder.U" (the root), "folder.U.B!n" and "file.U.B!n", where U is "0" + lower-case B, as ObjectID and
-// ResourceID expect. Sign-in is a plain stand-in: the authorize page redirects with a code at once, and the
-// token endpoint trades a code or a refresh token for a new token pair.
+// Stand-in for the Live service (REST v5.0 at apis.live.net, BITS uploads at cid-*.users.storage.live.com, OAuth at
+// login.live.com), which is gone and can't be had: a small working replacement on this machine, written from what
+// CALBELIX.API.OneDrive's REST and BITS send and read. It keeps one user's folders and files in memory: ids are
+// "folder.U" (the root), "folder.U.B!n" and "file.U.B!n", where U is "0" + lower-case B, as ObjectID and ResourceID
+// expect. Sign-in is a plain stand-in: the authorize page redirects with a code at once, and the token endpoint
+// trades a code or a refresh token for a new token pair.
 // Run: LiveService.exe [URL [CLIENT_ID TOKEN_FILE]]; with a token file it starts with a saved sign-in there.
 namespace CALBELIX.Stubs
 {

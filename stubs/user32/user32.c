@@ -1,5 +1,5 @@
 /*
- * Stand-in for Windows' user32.dll, which does not exist here: PostThreadMessage, which 001 calls to post
+ * Stand-in for Windows' user32.dll, which does not exist here: PostThreadMessage, which CALBELIX.API.Amazon.S3 calls to post
  * upload and download progress to a waiting thread, prints each message it is given instead of posting it.
  * Built with: gcc -shared -fPIC -o libuser32.so user32.c (Mono loads libuser32.so for "user32.dll").
  */
