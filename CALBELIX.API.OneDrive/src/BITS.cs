@@ -211,7 +211,7 @@ namespace CALBELIX.API.OneDrive
 			HttpWebRequest request = WebRequest.Create(target) as HttpWebRequest;
 			// Sent as a POST with the method override so the BITS_POST verb reaches the server.
 			request.Method = "POST";
-			request.Headers.Add("X-Http-Method-Override", "BITS_POST");
+			request.Headers.Add(HttpRequestHeader.HttpMethodOverride, HttpMethod.Post);
 			request.Headers.Add(System.Net.HttpRequestHeader.Authorization, authorization);
 			// Zero length by default for control packets; fragment requests override it.
 			request.ContentLength = 0;
