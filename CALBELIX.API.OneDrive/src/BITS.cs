@@ -126,7 +126,6 @@ namespace CALBELIX.API.OneDrive
 			
 			using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
 			{
-				HttpStatusCode status = response.StatusCode;
 				// Null if the server omits the session header.
 				return response.Headers.Get(HttpResponseHeader.SessionID);
 			}
@@ -140,7 +139,6 @@ namespace CALBELIX.API.OneDrive
 			
 			using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
 			{
-				HttpStatusCode status = response.StatusCode;
 				// The uploaded item's id is returned from the close response header.
 				return response.Headers.Get(HttpResponseHeader.ResourceID);
 			}
@@ -154,7 +152,7 @@ namespace CALBELIX.API.OneDrive
 			
 			using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
 			{
-				HttpStatusCode status = response.StatusCode;
+				// No action.
 			}
 		}
 		
@@ -196,7 +194,6 @@ namespace CALBELIX.API.OneDrive
 			
 			using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
 			{
-				HttpStatusCode status = response.StatusCode;
 				string data_received = response.Headers.Get(HttpResponseHeader.ReceivedContentRange);
 				// The received-range header is parsed as a plain number; a non-numeric value
 				// throws FormatException.
