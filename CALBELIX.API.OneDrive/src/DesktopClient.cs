@@ -319,7 +319,7 @@ namespace CALBELIX.API.OneDrive
 			}
 
 			ResourceID id = new ResourceID( file_id );
-			return new ObjectID( "file", id );
+			return new ObjectID( ObjectID.Type.file, id );
 		}
 
 		public void DownloadFile( string file_id, string path )

@@ -97,7 +97,7 @@ namespace CALBELIX.API.OneDrive
 		
 		private static bool IsOneDriveRoot(string[] components)
 		{
-			if ((2 == components.Length) && ("folder" == components[object_type_index]))
+			if ((2 == components.Length) && (Type.folder == components[object_type_index]))
 			{
 				return true;
 			}
