@@ -3,8 +3,6 @@ namespace CALBELIX.API.OneDrive
 	using System;
 	using System.IO;
 	using System.Net;
-	
-	using CALBELIX.API.OneDrive;
 
 	/// <summary>
 	/// Uploads a file in fragments over the BITS upload protocol: create session, send fragments,

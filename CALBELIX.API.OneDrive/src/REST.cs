@@ -6,7 +6,6 @@ namespace CALBELIX.API.OneDrive
 	using System.Text;
 	using System.Web;
 	using System.Collections.Generic;
-	using CALBELIX.API.OneDrive;
 	
 	#region HTTP Web Requests
 

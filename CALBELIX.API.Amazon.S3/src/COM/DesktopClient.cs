@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Amazon.S3;
-using CALBELIX.API.Amazon.S3;
 using System.Runtime.InteropServices;
 using CALBELIX.Tools.Foundations.Constants;
 using Amazon.S3.Model;
